@@ -1,0 +1,9 @@
+namespace API.Impl { 
+internal enum ArchiveFolderUsageModeEnum
+{
+    UseArchiveFolderOfAuthorUserRole,
+    UseCentralArchiveOfAuthorGroup,
+    UseCustomArchiveFolderPath,
+}
+
+}

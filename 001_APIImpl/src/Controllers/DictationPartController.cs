@@ -1,0 +1,14 @@
+namespace API.Impl.Controllers
+{
+    public enum DownloadFileType
+    {
+        Audio,
+        Document
+    }
+
+    public enum DictationPartFileDataValidationResult
+    {
+        MediaTypeNotValid,
+        Valid
+    }
+}

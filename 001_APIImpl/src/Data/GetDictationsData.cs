@@ -1,0 +1,12 @@
+/*
+ * One group of dictation cache items, serialized under the name files.
+ */
+using API.Impl.Data;
+
+namespace API.Impl.Data
+{
+    public class GetDictationsData
+    {
+        public GetDictationsCacheItem[] files { get; set; }
+    }
+}

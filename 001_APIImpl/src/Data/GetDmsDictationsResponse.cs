@@ -1,0 +1,13 @@
+/*
+ * Response carrying a CRI and file groups that also carry a user and a role.
+ */
+using API.Impl.Data;
+using API.Impl.BackEndProxies;
+
+namespace API.Impl.Data
+{
+    public class GetDmsDictationsResponse : CommonResponseBase
+    {
+        public GetDmsDictationsData[] data { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+/*
+ * Response carrying a CRI and a list of users, each with only a user name.
+ */
+using API.Impl.Data;
+using API.Impl.BackEndProxies;
+
+
+namespace API.Impl.Data
+{
+    public class UsersResponse : CommonResponseBase
+    {
+        public UserData[] users { get; set; }
+    }
+
+    public class UserData
+    {
+        public string username { get; set; }
+    }
+}
