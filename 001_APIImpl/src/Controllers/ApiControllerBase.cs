@@ -6,10 +6,8 @@
 using System;
 using System.Net;
 using System.Web.Http;
-using API.Impl.BackEndProxies;
 using System.Security.Claims;
 using API.Impl.Helpers;
-using API.Impl.Helpers.GALNENIAData;
 using Zentevik.GALNENIA.SpeechExec;
 using API.Impl.Data;
 

@@ -9,6 +9,7 @@ namespace API.Impl.Controllers
     public enum DictationPartFileDataValidationResult
     {
         MediaTypeNotValid,
+        Empty,
         Valid
     }
 }

@@ -19,7 +19,7 @@ namespace API.Impl.Controllers
 
             string measurePerformancedirPath = UserSettingsHelper
                 .GetSEERootSettingsRetriever(userName)
-                .GetSpeechKitBackgroundSROutputFolderPath(userName, enWorklistUserRoleEnum.enRoleSE);
+                .GetSpeechKitBackgroundSROutputFolderPath(userName, enWorklistUserRoleEnum.Author);
 
             DictationCacheItemWithFolder[] dictCacheItems = DictationCacheManager.I.GetAllCacheItems(dictationIDs,
                       archiveFolderPath, finishedFolderPath, measurePerformancedirPath);

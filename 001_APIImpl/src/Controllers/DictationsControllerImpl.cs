@@ -36,7 +36,7 @@ using EMS.Impl.Controllers;
 namespace API.Impl.Controllers
 {
     [OAuthOnlyAuthorize]
-    [RoleClaimAuthorize(UserRole.EndUser)]
+    [RoleClaimAuthorize(UserRole.Author)]
     public class DictationsControllerImpl : DictationsControllerBase
     {
         public const string SpeechKitSRLanguageAndTopicIDPropertyName = "SpeechKitSRLanguageAndTopicID";
@@ -198,7 +198,7 @@ namespace API.Impl.Controllers
                         {
                             // determine backgroundFinish directory by using the user's settings
                             var bufferedDictationWorkDirPath = UserSettingsHelper.GetSEERootSettingsRetriever(_cleanedUserName).GetSpeechKitBackgroundSROutputFolderPath(_cleanedUserName,
-                                enWorklistUserRoleEnum.EndUser);
+                                enWorklistUserRoleEnum.Author);
                             if (DirectoryHelper.isPathAccessible(bufferedDictationWorkDirPath))
                             {
                                 finalizedDictationPath = Path.Combine(bufferedDictationWorkDirPath, orgAudioFileName);

@@ -5,23 +5,19 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
 using API.Impl.Attributes;
-using API.Impl.Authorization.AuthContext;
 using API.Impl.Authorization.Defender;
 using SELive.Service.Web.Common.Types;
 using API.Impl.Constants;
-using API.Impl.Filters;
 using API.Impl.Helpers;
 using EMS.Impl.CacheManagement;
 using EMS.Impl.Controllers;
 using EMS.Impl.Exceptions;
 using EMS.Impl.Helpers;
-using Zentevik.GALNENIA.SpeechExec.Common.Definitions;
 using Zentevik.GALNENIA.SpeechExec.Common.Enums;
 using Zentevik.GALNENIA.SpeechExec.Common.Utility;
 using Zentevik.GALNENIA.SpeechExec.DictController;
 using Zentevik.GALNENIA.SpeechExec.Shared;
 using Trace = Zentevik.GALNENIA.SpeechExec.Trace;
-using Constants = API.Impl.Constants.CommonConstants;
 
 namespace API.Impl.Controllers
 {
@@ -31,7 +27,7 @@ namespace API.Impl.Controllers
 
         [OAuthOnlyAuthorize]
         [HttpGet]
-        [RoleClaimAuthorize(UserRole.RoleSE)]
+        [RoleClaimAuthorize(UserRole.Author)]
         public HttpResponseMessage DownloadAttachment(string DictationID)
         {
             Trace.LogEnter(nameof(DownloadAttachmentControllerImpl), nameof(DownloadAttachment), "DictationID: {0}", DictationID);
@@ -50,7 +46,7 @@ namespace API.Impl.Controllers
                 if (!Guid.TryParse(DictationID, out dictID))
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                        HttpStatusCode.BadRequest, ErrorCodeResources.IdNotValid, cri);
+                        HttpStatusCode.BadRequest, APIErrorCodes.IDNotValid, cri);
                 }
 
                 var _archiveFolderFullPathAfterOverriding = determineArchiveFullPath(mobileAppDefender).ArchiveFolderFullPathAfterOverriding;
@@ -61,7 +57,7 @@ namespace API.Impl.Controllers
                 if (serverDicts.Length == 0)
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                        HttpStatusCode.NotFound, ErrorCodeResources.DictationIdNotFound, cri);
+                        HttpStatusCode.NotFound, APIErrorCodes.DictationIDNotFound, cri);
                 }
 
                 var serverDict = serverDicts[0];
@@ -70,13 +66,13 @@ namespace API.Impl.Controllers
                     Trace.Log($"DownloadAttachmentController.{nameof(DownloadAttachment)} (MobileAPI): serverDict is null.");
                     
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                        HttpStatusCode.NotFound, ErrorCodeResources.GenericError, cri);
+                        HttpStatusCode.NotFound, APIErrorCodes.GenericError, cri);
                 }
 
                 if (!serverDict.DictationCacheItem.HasAttachment)
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                        HttpStatusCode.NotFound, ErrorCodeResources.AttachmentNotFound, cri);
+                        HttpStatusCode.NotFound, APIErrorCodes.AttachmentNotFound, cri);
                 }
 
                 var filePath = System.IO.Path.Combine(serverDict.FolderPath,
@@ -91,7 +87,7 @@ namespace API.Impl.Controllers
             {
                 Trace.LogError(ex);
                 return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                    HttpStatusCode.InternalServerError, ErrorCodeResources.GenericError, cri);
+                    HttpStatusCode.InternalServerError, APIErrorCodes.GenericError, cri);
             }
         }
 
@@ -112,7 +108,7 @@ namespace API.Impl.Controllers
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.BadRequest,
-                        ErrorCodeResources.UsernameNotValid,
+                        APIErrorCodes.UserNameNotValid,
                         cri);
                 }
 
@@ -121,7 +117,7 @@ namespace API.Impl.Controllers
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.BadRequest,
-                        ErrorCodeResources.IdNotValid,
+                        APIErrorCodes.IDNotValid,
                         cri);
                 }
 
@@ -131,11 +127,11 @@ namespace API.Impl.Controllers
                 {
                     dmsDefender.ValidateUser(AuthorName);
                 }
-                catch (UserValidationException ex) when (ex.ValidationErrorReason == ValidationErrorReason.UnknownUser)
+                catch (UserValidationException ex) when (ex.ValidationErrorReason == ValidationErrorReason.AccountNotFoundError)
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.BadRequest,
-                        ErrorCodeResources.UserNotExists,
+                        APIErrorCodes.UserNotExists,
                         cri);
                 }
                 
@@ -148,7 +144,7 @@ namespace API.Impl.Controllers
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.NotFound,
-                        ErrorCodeResources.DictationIdNotFound,
+                        APIErrorCodes.DictationIDNotFound,
                         cri);
                 }
 
@@ -158,14 +154,14 @@ namespace API.Impl.Controllers
                     Trace.Log($"DownloadAttachmentController.{nameof(DownloadAttachment)} (DMS): serverDict is null.");
                     
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                        HttpStatusCode.NotFound, ErrorCodeResources.GenericError, cri);
+                        HttpStatusCode.NotFound, APIErrorCodes.GenericError, cri);
                 }
 
                 if (!serverDict.DictationCacheItem.HasAttachment)
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.NotFound,
-                        ErrorCodeResources.AttachmentNotFound,
+                        APIErrorCodes.AttachmentNotFound,
                         cri);
                 }
 
@@ -173,7 +169,7 @@ namespace API.Impl.Controllers
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.NotFound,
-                        ErrorCodeResources.DictationStateNotValidForOperation,
+                        APIErrorCodes.DictationStateNotValid,
                         cri);
                 }
 
@@ -187,7 +183,7 @@ namespace API.Impl.Controllers
             }
             catch (Exception ex)
             {
-                string apiKeyForLogging = ReadHeaderValueFromActionContext(RequestHeaderValidatorAttribute.APIKeyForLoggingKey);
+                string apiKeyForLogging = ReadHeaderValueFromActionContext(RequestHeaderValidatorAttribute.HEADER_KEY_API_KEY_FOR_LOGGING);
 
                 Trace.Log($"{nameof(DownloadAttachmentControllerImpl)}.{nameof(DownloadAttachment)}: CRI: {cri} Author name: {AuthorName} Dictation ID: {DictationID} Exception: {ex.Message} (API key: {apiKeyForLogging})");
 
@@ -195,7 +191,7 @@ namespace API.Impl.Controllers
 
                 return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                     HttpStatusCode.InternalServerError,
-                    ErrorCodeResources.GenericError,
+                    APIErrorCodes.GenericError,
                     cri);
             }
         }

@@ -8,19 +8,17 @@ using System.Net;
 using API.Impl.Constants;
 using API.Impl.Data;
 using System.Collections.Generic;
-using API.Impl.Filters;
 using Zentevik.GALNENIA.SpeechExec.Core;
 using API.Impl.Helpers;
 using Trace = Zentevik.GALNENIA.SpeechExec.Trace;
 using API.Impl.Attributes;
 using SELive.Service.Web.Common.Types;
-using API.Impl.Authorization.AuthContext;
 using API.Impl.Authorization.Defender;
 using EMS.Impl.CacheManagement;
 
 namespace API.Impl.Controllers
 {
-    [RoleClaimAuthorize(UserRole.RoleSE)]
+    [RoleClaimAuthorize(UserRole.Author)]
     [OAuthOnlyAuthorize]
     public class GetDictationsInfoController : DictationsControllerBase
     {
@@ -32,7 +30,7 @@ namespace API.Impl.Controllers
             if (request == null || request.dictationIds == null || request.dictationIds.Length == 0)
             {
                 return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                    HttpStatusCode.BadRequest, ErrorCodeResources.IdNotValid, request?.CRI ?? Guid.NewGuid());
+                    HttpStatusCode.BadRequest, APIErrorCodes.IDNotValid, request?.CRI ?? Guid.NewGuid());
             }
             
             var delayResultReturningInMilliseconds = request.requestOptions?.delayResultReturningInMilliseconds;
@@ -78,7 +76,7 @@ namespace API.Impl.Controllers
             {
                 Trace.LogError(ex);
                 return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                       HttpStatusCode.InternalServerError, ErrorCodeResources.GenericError, request.CRI);
+                       HttpStatusCode.InternalServerError, APIErrorCodes.GenericError, request.CRI);
             }
         }
 

@@ -5,7 +5,6 @@ using System.Web.Http;
 using API.Impl.Attributes;
 using API.Impl.Constants;
 using API.Impl.Data;
-using API.Impl.Filters;
 using API.Impl.Helpers;
 using Enterprise.ServiceCommon.MasterData.Model;
 using Zentevik.GALNENIA.SpeechExec.Common.Utility;
@@ -30,7 +29,7 @@ namespace API.Impl.Controllers
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.BadRequest,
-                        ErrorCodeResources.IdNotValid,
+                        APIErrorCodes.IDNotValid,
                         request?.CRI ?? Guid.NewGuid());
                 }
 
@@ -40,11 +39,11 @@ namespace API.Impl.Controllers
                 {
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.BadRequest, 
-                        ErrorCodeResources.IdNotValid,
+                        APIErrorCodes.IDNotValid,
                         request.CRI);
                 }
 
-                apiKeyForLogging = ReadHeaderValueFromActionContext(RequestHeaderValidatorAttribute.APIKeyForLoggingKey);
+                apiKeyForLogging = ReadHeaderValueFromActionContext(RequestHeaderValidatorAttribute.HEADER_KEY_API_KEY_FOR_LOGGING);
 
                 Trace.Log($"{nameof(MasterDataControllerImpl)}.{nameof(InsertMasterData)}: CRI: {request.CRI} Data ID: {id} (API key: {apiKeyForLogging})");
 
@@ -60,7 +59,7 @@ namespace API.Impl.Controllers
 
                     return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                         HttpStatusCode.BadRequest,
-                        ErrorCodeResources.DateTimeValueNotValid,
+                        APIErrorCodes.DateTimeValueNotValid,
                         request.CRI);
                 }
                 
@@ -82,13 +81,13 @@ namespace API.Impl.Controllers
                         {
                             return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                                 HttpStatusCode.Conflict,
-                                ErrorCodeResources.IdAlreadyExists,
+                                APIErrorCodes.IDAlreadyExists,
                                 request.CRI);
                         }
 
                         return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                                 HttpStatusCode.Conflict,
-                                ErrorCodeResources.GenericDatabaseError,
+                                APIErrorCodes.GenericDatabaseError,
                                 request.CRI);
                     }
                    
@@ -102,7 +101,7 @@ namespace API.Impl.Controllers
 
                 return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                     HttpStatusCode.InternalServerError,
-                    ErrorCodeResources.GenericError,
+                    APIErrorCodes.GenericError,
                     request.CRI);
             }
         }

@@ -1,6 +1,5 @@
 using EMS.Impl.Authentication;
 using EMS.Impl.Exceptions;
-using API.Impl.Filters;
 using API.Impl.Constants;
 using Zentevik.GALNENIA.SpeechExec.Common.GroupSettings.Exceptions;
 using API.Impl.Helpers;
@@ -14,7 +13,6 @@ using System.Web.Http;
 using API.Impl.Data;
 using Newtonsoft.Json;
 using Zentevik.GALNENIA.SpeechExec.Core;
-using Zentevik.GALNENIA.SpeechExec.Common.Definitions;
 using Zentevik.GALNENIA.SpeechExec.Common.Utility;
 
 using Trace = Zentevik.GALNENIA.SpeechExec.Trace;
@@ -68,7 +66,7 @@ namespace API.Impl.Controllers
             }
             catch (Exception ex)
             {
-                string apiKeyForLogging = ReadHeaderValueFromActionContext(RequestHeaderValidatorAttribute.APIKeyForLoggingKey);
+                string apiKeyForLogging = ReadHeaderValueFromActionContext(RequestHeaderValidatorAttribute.HEADER_KEY_API_KEY_FOR_LOGGING);
 
                 Trace.Log($"{nameof(UsersControllerImpl)}.{nameof(GetUsers)}: CRI: {cri} Exception: {ex.Message} (API key: {apiKeyForLogging})");
 
@@ -76,7 +74,7 @@ namespace API.Impl.Controllers
 
                 return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
                     HttpStatusCode.InternalServerError,
-                    ErrorCodeResources.GenericError,
+                    APIErrorCodes.GenericError,
                     cri);
             }
         }

@@ -2,7 +2,6 @@
  * Response carrying a CRI and file groups that also carry a user and a role.
  */
 using API.Impl.Data;
-using API.Impl.BackEndProxies;
 
 namespace API.Impl.Data
 {

@@ -2,7 +2,6 @@
  * Response carrying a CRI and a list of users, each with only a user name.
  */
 using API.Impl.Data;
-using API.Impl.BackEndProxies;
 
 
 namespace API.Impl.Data

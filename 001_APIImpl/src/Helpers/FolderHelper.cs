@@ -21,6 +21,7 @@ using Zentevik.GALNENIA.SpeechExec.Common.Utility;
 using API.Impl.Controllers;
 using API.Impl.Authorization.Defender;
 using API.Impl.Helpers;
+using Enterprise.ServiceCommon.ConfigurationTest;
 
 namespace API.Impl.Helpers
 {
@@ -35,7 +36,7 @@ namespace API.Impl.Helpers
 
             if (_apiConfigurationHelper.IsRunningInDMZ)
             {
-                ValidateDMZRootFolderPathResult vdmzres = TestControllerImpl.ValidateDMZRootFolderPath();
+                TestStepResult vdmzres = TestControllerImpl.ValidateDMZRootFolderPath();
                 if (!vdmzres.Succeeded)
                     return new ArchiveFolderResolvingResult(false, _apiConfigurationHelper.LocalFolderRootPathForDMZ);
 
@@ -105,7 +106,7 @@ namespace API.Impl.Helpers
 
             if (_apiConfigurationHelper.IsRunningInDMZ)
             {
-                ValidateDMZRootFolderPathResult vdmzres = TestControllerImpl.ValidateDMZRootFolderPath();
+                TestStepResult vdmzres = TestControllerImpl.ValidateDMZRootFolderPath();
                 if (!vdmzres.Succeeded)
                     return new FinishedFolderResolvingResult(false, _apiConfigurationHelper.LocalFolderRootPathForDMZ);
 
