@@ -210,8 +210,9 @@ namespace EMS.Impl.Helpers
 
         private SEERootUser GetUser(string userName, enWorklistUserRoleEnum role)
         {
-            new UserValidator(userName ?? _userName, null, role).ValidateUser(GetLoginSettings());
-            return GetLoginSettings().FindUser(userName ?? _userName);
+            var loginSettings = GetLoginSettings();
+            new UserValidator(userName ?? _userName, null, role).ValidateUser(loginSettings);
+            return loginSettings.FindUser(userName ?? _userName);
         }
     }
 }
