@@ -1,6 +1,7 @@
 /*
  * Authorization attribute that requires an authenticated caller to hold every listed role as a
- * role claim; a caller lacking any of them gets 401 Invalid_user_role.
+ * role claim; a caller lacking any of them gets 401 Invalid_user_role, and one not authenticated
+ * gets the base attribute's 401.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -40,8 +41,8 @@ namespace API.Impl.Attributes
             var principal = ClaimsPrincipal.Current;
             if (principal == null || !principal.Identity.IsAuthenticated)
             {
-                // With no authenticated principal this returns without setting a response, so this
-                // attribute does not reject such a request itself.
+                // With no authenticated principal the base check rejects the request.
+                base.OnAuthorization(actionContext);
                 return;
             }
 

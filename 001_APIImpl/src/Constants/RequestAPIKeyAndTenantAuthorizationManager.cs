@@ -39,9 +39,9 @@ namespace API.Impl.Constants
             {
                 string commaSeparatedString = ConfigurationManager.AppSettings[settingName];
 
-                // An absent setting yields null through the null-conditional chain; an exception
-                // while reading yields an empty list, which matches no key.
-                return commaSeparatedString?.Split('|')?.ToList();
+                // An absent setting, or an exception while reading, yields an empty list, which
+                // matches no key.
+                return commaSeparatedString?.Split('|')?.ToList() ?? new List<string>();
             }
             catch (Exception ex)
             {

@@ -95,7 +95,7 @@ namespace API.Impl.Controllers
 
                     // download file from body of request
                     DownloadDictationFileContentsResult downloadResult = await DownloadDictationFileContents(multipartFormDataStreamProvider);
-                    if (downloadResult == null || downloadResult.DictationFileContents == null || !downloadResult.DictationFileContents.ContainsKey(SEEDictationAudioFile_ContentDispositionName))
+                    if (downloadResult == null || downloadResult.DictationFileContents == null || !downloadResult.DictationFileContents.ContainsKey(SEEDictationAudioFile_ContentDispositionName) || downloadResult.ValidationResult == DictationPartFileDataValidationResult.MediaTypeNotValid)
                     {
                         return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "ContentDisposition_not_valid", cri, "");
                     }

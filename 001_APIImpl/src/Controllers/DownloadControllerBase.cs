@@ -39,6 +39,11 @@ namespace API.Impl.Controllers
                     break;
             }
 
+            if (requiredFile == null)
+            {
+                return new HttpResponseMessage(HttpStatusCode.NotFound);
+            }
+
             string _filePath = System.IO.Path.Combine(serverDict.FolderPath, serverDict.DictationCacheItem.Hierarchy, requiredFile.Name);
 
             if (!DirectoryHelper.CommonFastFileExists(_filePath))

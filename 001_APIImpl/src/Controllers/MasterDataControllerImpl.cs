@@ -86,7 +86,7 @@ namespace API.Impl.Controllers
                         }
 
                         return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(
-                                HttpStatusCode.Conflict,
+                                HttpStatusCode.InternalServerError,
                                 APIErrorCodes.GenericDatabaseError,
                                 request.CRI);
                     }
