@@ -85,7 +85,7 @@ namespace SEEAppInterface.Web
             // Setup Authorization server
             OAuthAuthorizationServerOptions OAuthServerOptions = new OAuthAuthorizationServerOptions()
             {
-                AllowInsecureHttp = true,
+                AllowInsecureHttp = false,
                 TokenEndpointPath = new PathString("/app/token"), // - relativ token url path
                 AccessTokenExpireTimeSpan = TimeSpan.FromMinutes(apiConfigurationHelper.AccessTokenLifetimeInMinutes), //access token expiring time
                 Provider = new MobileAPIAuthorizationServerProvider()

@@ -14,9 +14,10 @@ using Newtonsoft.Json.Linq;
 namespace API.Tests
 {
     /// <summary>
-    /// Starts the built service with host/start.sh (nginx and fastcgi-mono-server4) on a free
-    /// loopback port, from a temporary copy of the web application and of the sample SEERoot, with
-    /// the given appSettings overrides; stops it on Dispose.
+    /// Starts the built service with host/start.sh (nginx and fastcgi-mono-server4) over HTTPS on a
+    /// free loopback port, and over plain HTTP on another (PlainHttp), from a temporary copy of the
+    /// web application and of the sample SEERoot, with the given appSettings overrides; stops it on
+    /// Dispose. Client trusts only the host's own certificate, host/tls/cert.pem.
     /// </summary>
     public class ServiceHost : IDisposable
     {
@@ -25,6 +26,7 @@ namespace API.Tests
         public string Root { get; }
         public string SEERoot => Path.Combine(Root, "SEERoot");
         public HttpClient Client { get; }
+        public Uri PlainHttp { get; }
 
         public ServiceHost() : this(new Dictionary<string, string>()) { }
 
@@ -53,18 +55,22 @@ namespace API.Tests
             config.Save(Path.Combine(app, "Web.config"));
 
             int port = FreePort();
+            int httpPort = FreePort();
             var start = new ProcessStartInfo("setsid", $"bash \"{Path.Combine(RepoRoot, "host", "start.sh")}\" {port} \"{app}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            start.EnvironmentVariables["SEE_HTTP_PORT"] = httpPort.ToString();
+            PlainHttp = new Uri($"http://127.0.0.1:{httpPort}/");
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { };
             _process.ErrorDataReceived += (s, e) => { };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
-            Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(120) };
+            var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => certificate.GetRawCertData().SequenceEqual(HostCertificate()) };
+            Client = new HttpClient(handler) { BaseAddress = new Uri($"https://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(120) };
             WaitUntilUp();
         }
 
@@ -157,6 +163,12 @@ namespace API.Tests
             {
                 throw new InvalidOperationException(message);
             }
+        }
+
+        private static byte[] HostCertificate()
+        {
+            string pem = File.ReadAllText(Path.Combine(RepoRoot, "host", "tls", "cert.pem"));
+            return Convert.FromBase64String(string.Concat(pem.Split('\n').Where(line => !line.StartsWith("-----"))));
         }
 
         private static int FreePort()

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -29,6 +30,15 @@ namespace API.Tests
             Assert.Equal("Author", (string)token.Item2["roles"]);
             Assert.Equal("alice", (string)token.Item2["authenticatedUserNameValue"]);
             Assert.Matches("^[0-9A-F]{32}_[0-9A-F]{32}$", (string)token.Item2["userAccountId"]);
+
+            // Over plain HTTP the token endpoint issues nothing.
+            using (var plain = new HttpClient())
+            {
+                var form = new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = "alice", ["password"] = "alice-pass" };
+                var overHttp = plain.PostAsync(new System.Uri(_host.PlainHttp, "app/token"), new FormUrlEncodedContent(form)).Result;
+                Assert.NotEqual(HttpStatusCode.OK, overHttp.StatusCode);
+                Assert.DoesNotContain("access_token", overHttp.Content.ReadAsStringAsync().Result);
+            }
         }
 
         [Theory]
