@@ -1,3 +1,4 @@
+using API.Impl.Constants;
 using API.Impl.Helpers;
 using Zentevik.GALNENIA.SpeechExec;
 using System;
@@ -23,13 +24,13 @@ namespace API.Impl.Attributes
                 if(context?.Request?.Headers == null)
                 {
                     context.Response =
-                        CreateUnauthorizedResponse(context, "Invalid_action_context_request_or_request_header");
+                        CreateUnauthorizedResponse(context, APIErrorCodes.InvalidActionContextOrRequest);
                     return;
                 }
                 if (!context.Request.Headers.TryGetValues("Authorization", out var authKeyHeaderValue))
                 {
                     context.Response =
-                        CreateUnauthorizedResponse(context, "Authorization_header_not_found_in_the_request");
+                        CreateUnauthorizedResponse(context, APIErrorCodes.AuthorizationHeaderNotFound);
                     return;
                 }
 
@@ -37,7 +38,7 @@ namespace API.Impl.Attributes
                 if (authKey == null || !authKey.StartsWith("Bearer "))
                 {
                     context.Response =
-                        CreateUnauthorizedResponse(context, "Invalid_Authorization_header_value_in_the_request");
+                        CreateUnauthorizedResponse(context, APIErrorCodes.InvalidAuthorizationHeader);
                     return;
                 }
                 
@@ -47,7 +48,7 @@ namespace API.Impl.Attributes
             catch (Exception ex)
             {
                 Trace.LogError(ex);
-                context.Response = CreateUnauthorizedResponse(context, "Unknown_error");
+                context.Response = CreateUnauthorizedResponse(context, APIErrorCodes.UnknownError);
             }
 
             

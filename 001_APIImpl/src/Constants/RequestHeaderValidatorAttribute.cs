@@ -36,7 +36,7 @@ namespace API.Impl.Constants
             try
             {
                 RequestAPIKeyAndTenantAuthorizationManager requestValidator = new RequestAPIKeyAndTenantAuthorizationManager();
-                var apiKey = this.GetRequestHeaderPropertyValue("x-sps-api-key", actionContext);
+                var apiKey = this.GetRequestHeaderPropertyValue(RequestHeaderValidationConstants.API_KEY_HEADER_KEY_NAME, actionContext);
                 // The key is copied before validation, so it is present even when the check fails
                 // or throws; a missing header gives an empty string here.
                 actionContext.Request.Headers.Add(HEADER_KEY_API_KEY_FOR_LOGGING, apiKey);
@@ -93,7 +93,7 @@ namespace API.Impl.Constants
         private void SetErrorResponse(HttpActionContext actionContext, HttpStatusCode statusCode, string failureCode)
         {
             Trace.LogEnterC("", "", nameof(SetErrorResponse));
-            actionContext.Response = ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.InternalServerError, failureCode);
+            actionContext.Response = ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(statusCode, failureCode);
         }
     }
 }

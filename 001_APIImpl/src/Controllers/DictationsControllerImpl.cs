@@ -1,4 +1,5 @@
 using API.Impl.Attributes;
+using API.Impl.Constants;
 using API.Impl.Authorization.Defender;
 using API.Impl.Data;
 using API.Impl.Helpers;
@@ -66,7 +67,7 @@ namespace API.Impl.Controllers
                 var determineFinishFullPathResult = determineFinishFullPath(userFolderResolver);
                 if (!determineFinishFullPathResult.IsValid)
                 {
-                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.Conflict, "Cannot_create_final_directory", cri, "");
+                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.Conflict, APIErrorCodes.CannotCreateFinalDirectory, cri, "");
                 }
 
                 var finishedFolderPath = determineFinishFullPathResult.FolderPath;
@@ -78,7 +79,7 @@ namespace API.Impl.Controllers
                 catch (Exception createDirEx)
                 {
                     Trace.LogErrorC(createDirEx, nameof(UploadDictation));
-                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.Conflict, "Cannot_create_final_directory", cri, "");
+                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.Conflict, APIErrorCodes.CannotCreateFinalDirectory, cri, "");
                 }
 
                 // 2 download dictation file contents and its metadata from body of the request
@@ -97,13 +98,13 @@ namespace API.Impl.Controllers
                     DownloadDictationFileContentsResult downloadResult = await DownloadDictationFileContents(multipartFormDataStreamProvider);
                     if (downloadResult == null || downloadResult.DictationFileContents == null || !downloadResult.DictationFileContents.ContainsKey(SEEDictationAudioFile_ContentDispositionName) || downloadResult.ValidationResult == DictationPartFileDataValidationResult.MediaTypeNotValid)
                     {
-                        return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "ContentDisposition_not_valid", cri, "");
+                        return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.ContentDispositionNotValid, cri, "");
                     }
                     else
                     {
                         if (downloadResult.ValidationResult == DictationPartFileDataValidationResult.Empty)
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "ContentDisposition_empty", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.ContentDispositionEmpty, cri, "");
                         }
 
                         var fileContentsCollection = downloadResult.DictationFileContents;
@@ -111,7 +112,7 @@ namespace API.Impl.Controllers
                         string orgAudioFileName = audioFileData?.Headers?.ContentDisposition?.FileName?.Trim('"');
                         if (!audioFileNameIsValid(orgAudioFileName))
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "Audio_filename_not_valid", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.AudioFilenameNotValid, cri, "");
                         }
 
                         var downloadedAudioFilePath = RenameDownloadedFileToRealFileName(uploadRootPath, orgAudioFileName, audioFileData?.LocalFileName);
@@ -124,7 +125,7 @@ namespace API.Impl.Controllers
                             string orgAttachmentFileName = attachmentFileData?.Headers?.ContentDisposition?.FileName?.Trim('"');
                             if (!attachmentFileNameIsValid(orgAttachmentFileName))
                             {
-                                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "Attachment_filename_not_valid", cri, "");
+                                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.AttachmentFilenameNotValid, cri, "");
                             }
                             else
                             {
@@ -135,7 +136,7 @@ namespace API.Impl.Controllers
                         var tempDictationProp = GetDictationProperty(downloadedAudioFilePath);
                         if (tempDictationProp == null)
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "Invalid_dictation_files", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.InvalidDictationFiles, cri, "");
                         }
 
                         tempDictationProp.Author = _cleanedUserName;
@@ -146,7 +147,7 @@ namespace API.Impl.Controllers
                         Dictionary<string, string> validatedDictProps = null;
                         if (!validateDictationProperties(multipartFormDataStreamProvider.FormData, out validatedDictProps))
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "Metadata_not_valid_or_missing", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.MetadataNotValidOrMissing, cri, "");
                         }
 
                         // 4 compute dictationID
@@ -159,25 +160,25 @@ namespace API.Impl.Controllers
                         catch (ArgumentException argEx)
                         {
                             Trace.LogError(argEx);
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "Metadata_not_valid_or_missing", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.MetadataNotValidOrMissing, cri, "");
                         }
 
                         if (dictationID == Guid.Empty)
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "ID_not_valid", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.IDNotValid, cri, "");
                         }
 
                         if (tempDictationProp.State == enDictationState.SpeechToTextQueue && !validatedDictProps.ContainsKey("NumberOfSpeakers") ||
                             tempDictationProp.State == enDictationState.DataIntoTDR && !validatedDictProps.ContainsKey("SELiveSpeechRecLanguageCode6Char"))
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "Metadata_not_valid_or_missing", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.MetadataNotValidOrMissing, cri, "");
                         }
 
                         bool speechKitSRLangAndTopic = validatedDictProps.ContainsKey(SpeechKitSRLanguageAndTopicIDPropertyName);
                         if (speechKitSRLangAndTopic &&
                             tempDictationProp.State != enDictationState.FormattingToAgent)
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, "Metadata_not_valid_or_missing", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.BadRequest, APIErrorCodes.MetadataNotValidOrMissing, cri, "");
                         }
 
                         // 5 save dictation properties
@@ -212,7 +213,7 @@ namespace API.Impl.Controllers
 
                         if (DirectoryHelper.CommonFastFileExists(finalizedDictationPath, FileExistsCheckMethod.Accurate))
                         {
-                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.Conflict, "Dictation_file_already_exists", cri, "");
+                            return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.Conflict, APIErrorCodes.DictationFileAlreadyExists, cri, "");
                         }
 
                         // create folder structure if needed
@@ -257,7 +258,7 @@ namespace API.Impl.Controllers
             catch (Exception ex)
             {
                 Trace.LogError(ex);
-                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.InternalServerError, "Generic_error", cri, ex != null ? ex.Message : null);
+                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.InternalServerError, APIErrorCodes.GenericError, cri, ex.Message);
             }
         }
 
@@ -283,7 +284,7 @@ namespace API.Impl.Controllers
                 Guid dictGuidToSearch = Guid.Empty;
                 if (!Guid.TryParse(DictationID, out dictGuidToSearch))
                 {
-                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(System.Net.HttpStatusCode.BadRequest, "ID_not_valid", cri, "");
+                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(System.Net.HttpStatusCode.BadRequest, APIErrorCodes.IDNotValid, cri, "");
                 }
 
                 // 2 get user's archive folder setting
@@ -301,7 +302,7 @@ namespace API.Impl.Controllers
 				// return 404 if dict id was not found
 				if (response.data[0].files.Length == 0)
 				{
-                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(System.Net.HttpStatusCode.NotFound, "Dictation_id_not_found", cri, "");
+                    return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(System.Net.HttpStatusCode.NotFound, APIErrorCodes.DictationIDNotFound, cri, "");
                 }
 
 				// 6 return the response with files
@@ -313,7 +314,7 @@ namespace API.Impl.Controllers
             catch (Exception ex)
             {
                 Trace.LogError(ex);
-                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.InternalServerError, "Generic_error", cri, "");
+                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.InternalServerError, APIErrorCodes.GenericError, cri, "");
             }
         }
 
@@ -328,7 +329,6 @@ namespace API.Impl.Controllers
                 string userId = getUserNameFromToken();
                 var userFolderResolver = new MobileAppDefender();
                 userFolderResolver.AuthorizeUser(userId);
-                string _cleanedUserName = userFolderResolver.UserName;
 
                 // 2 get user's archive folder setting
                 string archiveFolder = determineArchiveFullPath(userFolderResolver).ArchiveFolderFullPathAfterOverriding;
@@ -361,7 +361,7 @@ namespace API.Impl.Controllers
             catch (Exception ex)
             {
                 Trace.LogError(ex);
-                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.InternalServerError, "Generic_error", cri, "");
+                return ErrorResponseHelper.CreateHttpResponseMessageWithCommonErrorResult(HttpStatusCode.InternalServerError, APIErrorCodes.GenericError, cri, "");
             }
         }
 
@@ -765,10 +765,10 @@ namespace API.Impl.Controllers
 
             foreach (string dictPropID in dictationProperties)
             {
-                string correspondingDictPropID = expectedMetadata.SingleOrDefault(dpID => dpID.compare((string)dictPropID, true));
+                string correspondingDictPropID = expectedMetadata.SingleOrDefault(dpID => dpID.compare(dictPropID, true));
                 if (correspondingDictPropID == null)
                 {
-                    string correspondingFormatRelatedPropID = mandatoryMetadata.SingleOrDefault(dpID => dpID.compare((string)dictPropID, true));
+                    string correspondingFormatRelatedPropID = mandatoryMetadata.SingleOrDefault(dpID => dpID.compare(dictPropID, true));
                     if (correspondingFormatRelatedPropID != null)
                     {
                         formatRelatedDictProps.Add(correspondingFormatRelatedPropID, dictationProperties[dictPropID]); // here we add the property as it is found
