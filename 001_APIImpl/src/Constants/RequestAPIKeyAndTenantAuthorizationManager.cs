@@ -37,11 +37,11 @@ namespace API.Impl.Constants
 
             try
             {
-                string commaSeparatedString = ConfigurationManager.AppSettings[settingName];
+                string pipeSeparatedString = ConfigurationManager.AppSettings[settingName];
 
                 // An absent setting, or an exception while reading, yields an empty list, which
                 // matches no key.
-                return commaSeparatedString?.Split('|')?.ToList() ?? new List<string>();
+                return pipeSeparatedString?.Split('|')?.ToList() ?? new List<string>();
             }
             catch (Exception ex)
             {

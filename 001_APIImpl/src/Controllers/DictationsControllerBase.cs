@@ -17,12 +17,12 @@ namespace API.Impl.Controllers
         {
             Trace.LogEnter(nameof(DictationsControllerImpl), nameof(getDictationInfosFromCache));
 
-            string measurePerformancedirPath = UserSettingsHelper
+            string speechKitBackgroundSROutputFolderPath = UserSettingsHelper
                 .GetSEERootSettingsRetriever(userName)
                 .GetSpeechKitBackgroundSROutputFolderPath(userName, enWorklistUserRoleEnum.Author);
 
             DictationCacheItemWithFolder[] dictCacheItems = DictationCacheManager.I.GetAllCacheItems(dictationIDs,
-                      archiveFolderPath, finishedFolderPath, measurePerformancedirPath);
+                      archiveFolderPath, finishedFolderPath, speechKitBackgroundSROutputFolderPath);
 
             GetDictationsResponse resp = new GetDictationsResponse
             {

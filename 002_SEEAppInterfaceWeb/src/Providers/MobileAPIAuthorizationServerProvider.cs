@@ -146,9 +146,9 @@ namespace SEEAppInterface.Web.Providers
             try
             {
                 Trace.LogC($"/app/token: Starting to refresh cache for user {authenticatedUserNameValue}");
-                FolderHelper f = new FolderHelper();
-                string archiveFolderPath = f.determineArchiveFullPath(defender)?.ArchiveFolderFullPathAfterOverriding;
-                string finishFolderPath = f.determineFinishFullPath(defender)?.FolderPath;
+                FolderHelper folderHelper = new FolderHelper();
+                string archiveFolderPath = folderHelper.determineArchiveFullPath(defender)?.ArchiveFolderFullPathAfterOverriding;
+                string finishFolderPath = folderHelper.determineFinishFullPath(defender)?.FolderPath;
                 if (!string.IsNullOrEmpty(archiveFolderPath))
                 {
                     DictationCacheManager.I.StartAddDictationsToCacheOnlyForThisUser(archiveFolderPath);

@@ -18,11 +18,11 @@ namespace Zentevik.GALNENIA.SpeechExec
 
             try
             {
-                var oExeName = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly());
+                var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
 
-                if (oExeName != null)
+                if (assembly != null)
                 {
-                    var asmName = oExeName.GetName();
+                    var asmName = assembly.GetName();
 
                     m_sStartupInfo = Environment.NewLine + "*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-" + Environment.NewLine +
                                       "Entry assembly: " + asmName.Name + Environment.NewLine +
