@@ -36,7 +36,7 @@ namespace SEEAppInterface.Web
                     var authHeader = context.Request.Headers[XSpsAppInterfaceAuthorization];
                     if (!string.IsNullOrEmpty(authHeader))
                     {
-                        context.Request.Headers["Authorization"] = authHeader ?? "";
+                        context.Request.Headers["Authorization"] = authHeader;
                         dumpHeaderSafe(context);
                     }
                     

@@ -22,10 +22,7 @@ namespace API.Impl.Controllers
             // ClaimsPrincipal.Current reads the principal of the current thread, so the name is
             // only meaningful once authentication has set it; an unauthenticated identity can give
             // a null name.
-            ClaimsPrincipal _principal = ClaimsPrincipal.Current;
-            string _userIdentityName = _principal.Identity.Name;
-
-            return _userIdentityName;
+            return ClaimsPrincipal.Current.Identity.Name;
         }
 
         protected ArchiveFolderResolvingResult determineArchiveFullPath(Authorization.Defender.AppInterfaceServiceDefenderBase defender)

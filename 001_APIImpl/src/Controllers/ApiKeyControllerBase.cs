@@ -13,13 +13,11 @@ namespace API.Impl.Controllers
         internal string ReadHeaderValueFromActionContext(string headerKey)
         {
             Trace.LogEnter("ApiKeyControllerBase", "ReadHeaderValueFromActionContext");
-            System.Collections.Generic.IEnumerable<string> _headerValues = null;
+            IEnumerable<string> _headerValues = null;
             // TryGetValues leaves the list null when the header is absent. When a header repeats,
             // the first value wins, and an absent header yields an empty string, never null.
             ActionContext.Request.Headers.TryGetValues(headerKey, out _headerValues);
-            string _headerValue = _headerValues?.FirstOrDefault();
-            _headerValue = _headerValue ?? "";
-            return _headerValue;
+            return _headerValues?.FirstOrDefault() ?? "";
         }
     }
 }

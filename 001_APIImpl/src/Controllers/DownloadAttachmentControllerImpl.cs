@@ -40,8 +40,6 @@ namespace API.Impl.Controllers
                 var mobileAppDefender = new MobileAppDefender();
                 mobileAppDefender.AuthorizeUser(userNameFromToken);
 
-                var _cleanedUserName = mobileAppDefender.UserName;
-
                 var dictID = Guid.Empty;
                 if (!Guid.TryParse(DictationID, out dictID))
                 {

@@ -28,11 +28,11 @@ namespace API.Impl.Controllers
 
             switch (downloadFileType)
             {
-                case (DownloadFileType.Audio):
+                case DownloadFileType.Audio:
                     requiredFile = files.SingleOrDefault(x => dictFileNameHelper.IsProperlyNamedAudioFile(x.Name));
                     contentDispositionType = APISynchronisationMessages.see_dictation_audio_file;
                     break;
-                case (DownloadFileType.Document):
+                case DownloadFileType.Document:
                 default:
                     requiredFile = files.SingleOrDefault(x => !dictFileNameHelper.IsProperlyNamedAudioFile(x.Name) && !dictFileNameHelper.IsProperlyNamedXmlFile(x.Name));
                     contentDispositionType = APISynchronisationMessages.see_dictation_attachment;

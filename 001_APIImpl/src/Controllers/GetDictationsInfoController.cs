@@ -64,8 +64,7 @@ namespace API.Impl.Controllers
                     await Task.Delay(TimeSpan.FromMilliseconds(delayResultReturningInMilliseconds.Value));
                 }
                 
-                GetDictationsResponse response; 
-                response = getDictationInfosFromCache(_cleanedUserName, dictIDsAsGuid, _archiveFolderFullPathAfterOverriding, finishFolderFullPath, request.CRI);
+                GetDictationsResponse response = getDictationInfosFromCache(_cleanedUserName, dictIDsAsGuid, _archiveFolderFullPathAfterOverriding, finishFolderFullPath, request.CRI);
 
                 return new HttpResponseMessage(HttpStatusCode.OK)
                 {

@@ -60,9 +60,7 @@ namespace API.Impl.Controllers
             bool isVariableFoundInConfig = ConfigurationManager.AppSettings.AllKeys.Contains("AccessTokenLifetimeInMinutes");
             string resultDescription = isVariableFoundInConfig ? EMS.Impl.Properties.Resources.StepIDAccessTokenLifetimeFoundInConfigSuccessDescription : EMS.Impl.Properties.Resources.StepIDAccessTokenLifetimeFoundInConfigFailureDescription;
 
-            var testStepResult = new TestStepResult(isVariableFoundInConfig, resultDescription);
-
-            return testStepResult;
+            return new TestStepResult(isVariableFoundInConfig, resultDescription);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 /*
  * One group of dictation cache items, serialized under the name files.
  */
-using API.Impl.Data;
 
 namespace API.Impl.Data
 {

@@ -1,7 +1,6 @@
 /*
  * Response carrying a CRI and an array of dictation file groups.
  */
-using API.Impl.Data;
 
 namespace API.Impl.Data
 {

@@ -1,7 +1,6 @@
 /*
  * Dictation file group that adds a user name and an integer role.
  */
-using API.Impl.Data;
 
 namespace API.Impl.Data
 {

@@ -1,7 +1,6 @@
 /*
  * Response carrying a CRI and file groups that also carry a user and a role.
  */
-using API.Impl.Data;
 
 namespace API.Impl.Data
 {

@@ -1,7 +1,6 @@
 /*
  * Response carrying a CRI and a list of users, each with only a user name.
  */
-using API.Impl.Data;
 
 
 namespace API.Impl.Data

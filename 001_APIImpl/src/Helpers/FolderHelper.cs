@@ -20,7 +20,6 @@ using EMS.Impl.RegionalService;
 using Zentevik.GALNENIA.SpeechExec.Common.Utility;
 using API.Impl.Controllers;
 using API.Impl.Authorization.Defender;
-using API.Impl.Helpers;
 using Enterprise.ServiceCommon.ConfigurationTest;
 
 namespace API.Impl.Helpers
@@ -36,8 +35,8 @@ namespace API.Impl.Helpers
 
             if (_apiConfigurationHelper.IsRunningInDMZ)
             {
-                TestStepResult vdmzres = TestControllerImpl.ValidateDMZRootFolderPath();
-                if (!vdmzres.Succeeded)
+                TestStepResult dmzRootFolderValidationResult = TestControllerImpl.ValidateDMZRootFolderPath();
+                if (!dmzRootFolderValidationResult.Succeeded)
                     return new ArchiveFolderResolvingResult(false, _apiConfigurationHelper.LocalFolderRootPathForDMZ);
 
                 string _archiveFullPath = Path.Combine(_apiConfigurationHelper.LocalFolderRootPathForDMZ, userFoldersReader.UserName, "archive");
@@ -106,8 +105,8 @@ namespace API.Impl.Helpers
 
             if (_apiConfigurationHelper.IsRunningInDMZ)
             {
-                TestStepResult vdmzres = TestControllerImpl.ValidateDMZRootFolderPath();
-                if (!vdmzres.Succeeded)
+                TestStepResult dmzRootFolderValidationResult = TestControllerImpl.ValidateDMZRootFolderPath();
+                if (!dmzRootFolderValidationResult.Succeeded)
                     return new FinishedFolderResolvingResult(false, _apiConfigurationHelper.LocalFolderRootPathForDMZ);
 
                 string _finishFullPath = Path.Combine(_apiConfigurationHelper.LocalFolderRootPathForDMZ, userFoldersReader.UserName, "finished");

@@ -5,7 +5,6 @@
  * en-US and de-DE become "en-US;de-DE". AllowedSRLanguageCodes must be non-null for the join.
  */
 using API.Impl.Data;
-using API.Impl.Helpers;
 using Enterprise.ServiceCommon.Authentication;
 using Zentevik.GALNENIA.SpeechExec.Core;
 using Zentevik.GALNENIA.SpeechExec.Shared;
@@ -20,20 +19,20 @@ namespace API.Impl.Helpers
             Trace.LogEnter("UserSettingsHelper", "GetUserSettings");
 
             var retriever = GetSEERootSettingsRetriever(userName);
-            var sss = retriever.GetSpeechServiceSettings(userName, enWorklistUserRoleEnum.Author);
-            string allowedSRLanguageCodes = string.Join(";", sss.AllowedSRLanguageCodes);
+            var speechServiceSettings = retriever.GetSpeechServiceSettings(userName, enWorklistUserRoleEnum.Author);
+            string allowedSRLanguageCodes = string.Join(";", speechServiceSettings.AllowedSRLanguageCodes);
 
-            var spkSettings = retriever.GetSpeechKitSRSettings(userName, enWorklistUserRoleEnum.Author);
+            var speechKitSRSettings = retriever.GetSpeechKitSRSettings(userName, enWorklistUserRoleEnum.Author);
 
             return new UserSettingsResponse()
             {
-                IsNdevSrEnabled = sss.IsSREnabled,
+                IsNdevSrEnabled = speechServiceSettings.IsSREnabled,
                 // Note: field name in the response is kept as is to not break existing API contract
                 PreferredNdevLanguageCodes = allowedSRLanguageCodes,
                 SupportedNdevLanguageCodes = allowedSRLanguageCodes,
-                IsTranscriptionServiceEnabled = sss.IsTSEnabled,
-                IsMultiSpeakerTranscriptionEnabled = sss.IsMultiSpeakerTSEnabled,
-                SpeechKitSRSettings = spkSettings
+                IsTranscriptionServiceEnabled = speechServiceSettings.IsTSEnabled,
+                IsMultiSpeakerTranscriptionEnabled = speechServiceSettings.IsMultiSpeakerTSEnabled,
+                SpeechKitSRSettings = speechKitSRSettings
             };
         }
 

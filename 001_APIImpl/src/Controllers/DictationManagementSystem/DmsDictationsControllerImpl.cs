@@ -8,7 +8,6 @@
  * action and stores the API key in a request header, which the error paths mask and log.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -25,8 +24,6 @@ using EMS.Impl.Exceptions;
 using Zentevik.GALNENIA.SpeechExec.Core;
 using Zentevik.GALNENIA.SpeechExec.Shared;
 using Trace = Zentevik.GALNENIA.SpeechExec.Trace;
-using SELive.Service.Web.Common.Types;
-using UserRole = Zentevik.GALNENIA.SpeechExec.Shared.enWorklistUserRoleEnum;
 
 namespace API.Impl.Controllers.DictationManagementSystem
 {
@@ -78,12 +75,10 @@ namespace API.Impl.Controllers.DictationManagementSystem
                     data = new[] { data }
                 };
 
-                HttpResponseMessage httpResponseMessage = new HttpResponseMessage(HttpStatusCode.OK)
+                return new HttpResponseMessage(HttpStatusCode.OK)
                 {
                     Content = new JsonContent(Newtonsoft.Json.JsonConvert.SerializeObject(response, Newtonsoft.Json.Formatting.Indented))
                 };
-
-                return httpResponseMessage;
 
             }
             catch (Exception ex)
@@ -151,12 +146,10 @@ namespace API.Impl.Controllers.DictationManagementSystem
                     data = responseList.ToArray()
                 };
 
-                HttpResponseMessage httpResponseMessage = new HttpResponseMessage(HttpStatusCode.OK)
+                return new HttpResponseMessage(HttpStatusCode.OK)
                 {
                     Content = new JsonContent(Newtonsoft.Json.JsonConvert.SerializeObject(response, Newtonsoft.Json.Formatting.Indented))
                 };
-
-                return httpResponseMessage;
 
             }
             catch (Exception ex)
@@ -211,7 +204,7 @@ namespace API.Impl.Controllers.DictationManagementSystem
                 GetDmsDictationsData data = new GetDmsDictationsData()
                 {
                     user = authorName,
-                    role = (int)UserRole.Author,
+                    role = (int)enWorklistUserRoleEnum.Author,
                     files = dictCacheItems.ToArray()
                 };
                 sw.Stop();
